@@ -90,5 +90,7 @@ public enum InsightStatus
     [Description("超时")]
     TIMEOUT,
     [Description("已取消")]
-    CANCELED
+    CANCELED,
+    [Description("已中断")]
+    INTERRUPT
 }

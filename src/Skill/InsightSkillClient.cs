@@ -24,8 +24,8 @@ internal sealed partial class InsightSkillClient(InsightQueue jobQueue, IInsight
         string skillCode,
         InsightContext context,
         List<string> businessKeys,
-        Func<string, string, CancellationToken, Task<TResult>> processAsync,
-        Func<TResult, CancellationToken, Task> saveSuccessAsync,
+        Func<string, string, CancellationToken, Task<TResult>>? processAsync,
+        Func<TResult, CancellationToken, Task>? saveSuccessAsync,
         Action<string, string, InsightStatus>? markSubmit = null,
         Action<string, string, InsightStatus>? markFailed = null,
         bool queue = true)
@@ -51,8 +51,12 @@ internal sealed partial class InsightSkillClient(InsightQueue jobQueue, IInsight
                 try
                 {
                     markSubmit?.Invoke(businessKey, insightId, InsightStatus.WAITING);
-                    // 工作项只入队，由队列处理。
-                    await _queue.EnqueueAsync(queuedCt => RunWorkItem(businessKey, insightId, queuedCt), CancellationToken.None);
+                    if (queue)
+                    {
+                        // 工作项只入队，由队列处理；首个步骤告知服务端已开始。
+                        InsightApi.SetQueued(insightId);
+                        await _queue.EnqueueAsync(queuedCt => RunWorkItem(businessKey, insightId, queuedCt), CancellationToken.None);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -75,6 +79,25 @@ internal sealed partial class InsightSkillClient(InsightQueue jobQueue, IInsight
         // The result keeps the submission order and includes only ids that were enqueued without
         // error.
         return submitted.Select(x => x.Item2).Where(id => !failed.ContainsKey(id)).ToList();
+
+        // 队列工作项：处理、落库、回写终态，最后回调 OnCompleted。
+        async Task RunWorkItem(string businessKey, string insightId, CancellationToken ct)
+        {
+            var status = InsightStatus.SUCCESS;
+            try
+            {
+                var result = await processAsync!(insightId, businessKey, ct);
+                await saveSuccessAsync!(result, ct);
+                await FinishAsync(insightId, status, InsightApi.Serialize(result), "");
+            }
+            catch (Exception ex)
+            {
+                var canceled = ct.IsCancellationRequested;
+                status = canceled ? InsightStatus.INTERRUPT : InsightStatus.FAILURE;
+                await FinishSkillStatusAsync(businessKey, insightId, status, canceled ? CanceledMessage : ex.Message);
+            }
+            await InvokeOnCompletedAsync(context, insightId, status.ToString(), ct);
+        }
 
         // 失败收尾：回写远端状态，再通知调用方标记失败。
         async Task FinishSkillStatusAsync(string businessKey, string insightId, InsightStatus status, string message)
@@ -141,7 +164,7 @@ internal sealed partial class InsightSkillClient(InsightQueue jobQueue, IInsight
         }
     }
 
-    static async Task InvokeOnCompletedAsync(InsightContext context, string fromInsightId, string businessKey, CancellationToken ct)
+    static async Task InvokeOnCompletedAsync(InsightContext context, string insightId, string statusCode, CancellationToken ct)
     {
         if (context.OnCompleted is null)
         {
@@ -151,7 +174,7 @@ internal sealed partial class InsightSkillClient(InsightQueue jobQueue, IInsight
         try
         {
             // An exception from the callback is swallowed and never reaches the caller.
-            await context.OnCompleted(fromInsightId, businessKey, ct);
+            await context.OnCompleted(insightId, statusCode, ct);
         }
         catch
         {

@@ -41,4 +41,8 @@ public abstract class InsightSkillHandler<TResult> : InsightSkillHandler
 
     /// <summary>处理成功后落库：由子类实现具体持久化逻辑；默认空实现。</summary>
     protected virtual Task SaveAsync(TResult result, CancellationToken ct) => Task.CompletedTask;
+
+    /// <summary>经技能客户端提交业务键并入队，返回各业务键对应的 InsightId。</summary>
+    public Task<List<string>> SubmitAsync(IInsightSkillClient client, InsightContext context, List<string> businessKeys) =>
+        client.SubmitAsync<TResult>(SkillCode, context, businessKeys, ProcessAsync, SaveAsync, MarkSubmit, MarkFailed);
 }
