@@ -1,0 +1,9 @@
+using GarsaNex.Utility.Insight.Step;
+
+namespace GarsaNex.Utility.Insight.Tests;
+
+/// 测试用强类型输出
+public sealed class TextOutput : InsightStepOutput
+{
+    public string Text { get; set; } = "";
+}
