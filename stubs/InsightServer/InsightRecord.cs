@@ -1,6 +1,8 @@
+// 桩：Insight 服务端的替身（stand-in）的一部分，不是真实服务
+
 namespace InsightServer;
 
-/// 桩：替身服务端内存中的一条洞察记录
+/// 替身服务端内存中的一条洞察记录
 public sealed class InsightRecord
 {
     public DateTime Created { get; } = DateTime.Now;
