@@ -93,6 +93,16 @@ internal static class InsightJsonRepair
             sb.Append("number");
             return;
         }
+        // 字典按 JSON 对象写出，键总是字符串，示例值取字典的值类型。
+        var dictionary = type.GetInterfaces().Append(type).FirstOrDefault(i => i.IsGenericType
+            && (i.GetGenericTypeDefinition() == typeof(IDictionary<,>) || i.GetGenericTypeDefinition() == typeof(IReadOnlyDictionary<,>)));
+        if (dictionary is not null)
+        {
+            sb.Append("{ \"string\": ");
+            WriteSchema(sb, dictionary.GetGenericArguments()[1], depth + 1, seen);
+            sb.Append(" }");
+            return;
+        }
         var element = GetEnumerableElement(type);
         if (element is not null)
         {

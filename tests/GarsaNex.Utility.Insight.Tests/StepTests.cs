@@ -33,6 +33,9 @@ public sealed class StepTests(InsightFixture fixture)
         await Assert.ThrowsAsync<InsightException>(() => Steps.ExecuteAsync<TextOutput>(Ask(id, "{\"text\": }")));
         var metrics = (await InsightLogHelper.GetMetricsListAsync([id]))[0];
         Assert.Equal((3, "DEEPSEEK,deepseek-chat"), (metrics.StepCount, metrics.EngineNames));
+        // 替身模型回显提示，修复结果即提示里的结构示例：字典应为对象
+        var repaired = await Steps.ExecuteAsync<TextOutput>(Ask(id, "[\"标签\"]"));
+        Assert.Equal("string", repaired.Value.Tags["string"]);
 
         var prose = await Assert.ThrowsAsync<InsightException>(() => Steps.ExecuteAsync<TextOutput>(Ask(id, "抱歉，无法回答")));
         Assert.Contains("跳过修复", prose.Message);

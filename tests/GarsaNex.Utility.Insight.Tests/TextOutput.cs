@@ -6,4 +6,5 @@ namespace GarsaNex.Utility.Insight.Tests;
 public sealed class TextOutput : InsightStepOutput
 {
     public string Text { get; set; } = "";
+    public Dictionary<string, string> Tags { get; set; } = [];
 }
