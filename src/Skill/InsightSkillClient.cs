@@ -78,7 +78,7 @@ internal sealed partial class InsightSkillClient(InsightQueue jobQueue, IInsight
 
         // The result keeps the submission order and includes only ids that were enqueued without
         // error.
-        return submitted.Select(x => x.Item2).Where(id => !failed.ContainsKey(id)).ToList();
+        return submitted.Select(x => x.InsightId).Where(id => !failed.ContainsKey(id)).ToList();
 
         // 队列工作项：处理、落库、回写终态，最后回调 OnCompleted。
         async Task RunWorkItem(string businessKey, string insightId, CancellationToken ct)
