@@ -59,7 +59,7 @@ internal sealed class InsightStepClient : IInsightStepClient
             {
                 // Passing true requires the JsonRepair config to have a content prompt.
                 var repairConfig = await InsightStepHelper.GetConfigAsync(
-                    "JsonRepair", true, ct);
+                    InsightJsonRepair.STEP_CODE, true, ct);
                 var repairRequest = InsightJsonRepair.BuildRequest(request, repairConfig, typeof(TOutput), cleaned, error);
                 var repairCall = await ExecuteAsync(repairRequest, ct);
                 if (TryParse<TOutput>(InsightJsonRepair.CleanJson(repairCall.Value), out output, out _))
