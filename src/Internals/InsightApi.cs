@@ -86,7 +86,7 @@ internal static class InsightApi
         // A non-array answer means no ids came back; missing fields turn into empty strings, not
         // nulls.
         return ((data as JsonArray) ?? throw new InsightException("Invoke/Submit 没有返回 InsightId", "")).Select(x =>
-            (GetString.FromObject(x?["businessKey"]?.GetValue<string>(), "", 0), GetString.FromObject(x?["insightId"]?.GetValue<string>(), "", 0))).ToList()!;
+            (GetString.FromObject(x?["businessKey"]?.GetValue<string>(), "", 0), GetString.FromObject(x?["insightId"]?.GetValue<string>(), "", 0))).ToList();
     }
 
     internal static void SetQueued(string insightId) => Queued[insightId] = true;
@@ -252,7 +252,7 @@ internal static class InsightApi
         var text = await Http.PostJsonAsync(baseUrl + path, JsonHelper.Serialize(body)!,
             WebApiAuthorization.GetString(terminalKey, terminalSecret), timeout: timeout, ct: ct);
         var response = JsonHelper.Deserialize(text);
-        if (response is null || (int?)response["status"]?.GetValue<int>() != 1)
+        if (response is null || response["status"]?.GetValue<int>() != 1)
         {
             // Recovers the InsightId from debug data when the caller had none, e.g. a direct call
             // that failed after the server created the instance.
@@ -260,7 +260,7 @@ internal static class InsightApi
             {
                 insightId = GetString.FromObject(debug["insightId"]?.GetValue<string>(), "", 0);
             }
-            var message = (string?)response?["data"]?["message"]?.GetValue<string>() ?? text;
+            var message = response?["data"]?["message"]?.GetValue<string>() ?? text;
             string? inner = null;
             // Walks to the innermost exception message and keeps the deepest non-null one.
             for (var e = response?["data"]?["exception"]?["innerException"]; e is not null; e = e["innerException"])
