@@ -171,9 +171,8 @@ internal static class InsightApi
             Engine = Field(data, "engine")
         };
         // 推理强度为空或无效时须报清错误
-        var effortText = Field(data, "effort");
         // A missing or unknown effort fails here with the step code, not later at execution.
-        config.Effort = EnumHelper.GetEnum<InsightEffort>(effortText, true)
+        config.Effort = EnumHelper.GetEnum<InsightEffort>(Field(data, "effort"), true)
             ?? throw new InsightException("大模型步骤推理强度无效：" + stepCode, "");
         return config;
     }
